@@ -33,9 +33,10 @@ public static class YamlSecretRewriter
             foreach (var (field, secretKey) in Fields)
             {
                 // The lookahead skips values already of the form secret: or "secret:, so a second
-                // run matches nothing and leaves the file untouched. (.+) needs at least one
-                // character, so an empty value is never rewritten.
-                var pattern = @"^(\s*" + Regex.Escape(field) + @"\s*:\s*)(?!""?secret:)(.+)$";
+                // run matches nothing and leaves the file untouched; its \s stops \s* from giving
+                // back a space to get past it. (.+) needs at least one character, so an empty value
+                // is never rewritten.
+                var pattern = @"^(\s*" + Regex.Escape(field) + @"\s*:\s*)(?!\s|""?secret:)(.+)$";
                 var match = Regex.Match(lines[i], pattern);
                 if (match.Success)
                 {
