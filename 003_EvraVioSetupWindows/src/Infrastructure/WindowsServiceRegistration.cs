@@ -299,7 +299,7 @@ internal static class WindowsServiceRegistration
             throw new InvalidOperationException($"sc.exe falhou (exit={exitCode}): {output}");
     }
 
-    private static (int ExitCode, string Output) RunSc(params string[] args)
+    internal static (int ExitCode, string Output) RunSc(params string[] args)
     {
         var psi = new ProcessStartInfo
         {
