@@ -88,6 +88,15 @@ public partial class App : Application
             return;
         }
 
+        // The interactive wizard needs administrator rights for its service step. An elevated copy
+        // takes over when it starts; otherwise this one goes on and that step reports the missing
+        // rights.
+        if (!StartupTrayMode && !IsRunningAsAdministrator() && TryRestartElevated(e.Args))
+        {
+            Shutdown();
+            return;
+        }
+
         EnsureMainWindowCreated();
 
         if (StartupTrayMode)
@@ -196,8 +205,8 @@ public partial class App : Application
         // thread.
         _trayHost = new TrayIconHost(
             operations,
-            getCurrentEnvironment: () => (MainWindow as MainWindow)?.GetCurrentEnvironmentForOperations() ?? "prod",
-            onOpenSetup: () => Dispatcher.Invoke(() =>
+            getCurrentEnv: () => (MainWindow as MainWindow)?.GetCurrentEnvironmentForOperations() ?? "prod",
+            openSetup: () => Dispatcher.Invoke(() =>
             {
                 EnsureMainWindowCreated();
                 MainWindow mainWindow = (MainWindow)MainWindow!;
@@ -206,7 +215,7 @@ public partial class App : Application
                 mainWindow.Show();
                 mainWindow.Activate();
             }),
-            onOpenOperations: () => Dispatcher.Invoke(() =>
+            openOperations: () => Dispatcher.Invoke(() =>
             {
                 EnsureMainWindowCreated();
                 MainWindow mainWindow = (MainWindow)MainWindow!;
@@ -215,7 +224,7 @@ public partial class App : Application
                 mainWindow.Show();
                 mainWindow.Activate();
             }),
-            onExitRequested: () => Dispatcher.Invoke(() =>
+            exitApplication: () => Dispatcher.Invoke(() =>
             {
                 // Leaving from the tray is treated as success, exit code 0.
                 MarkSetupSucceeded();
