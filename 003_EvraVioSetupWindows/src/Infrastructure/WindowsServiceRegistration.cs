@@ -192,7 +192,7 @@ internal static class WindowsServiceRegistration
         }
     }
 
-    private static bool TryResolveGatewayExePath(out string gatewayExePath)
+    internal static bool TryResolveGatewayExePath(out string gatewayExePath)
     {
         // ProgramFiles é o caminho canônico do executável do gateway.
         var programFilesPath = Path.Combine(

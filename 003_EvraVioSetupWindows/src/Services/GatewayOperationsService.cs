@@ -22,10 +22,6 @@ internal sealed class GatewayOperationsService
         Environment.GetFolderPath(Environment.SpecialFolder.CommonApplicationData),
         "GALVONIX", "EvraVio");
 
-    private static readonly string GatewayExePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
-        "GALVONIX", "EvraVio", "EvraVio.exe");
-
     /// <summary>
     /// The instance and config names match WindowsServiceRegistration and WizardDefaultsStore.
     /// </summary>
@@ -70,9 +66,9 @@ internal sealed class GatewayOperationsService
             };
 
         // Log lines are oldest first, so a higher index is newer.
-        var lines = await ReadRecentLogLinesAsync(instance, StatusLogLines);
-        var lastSuccess = LastIndexOf(lines, SuccessMarker);
-        var lastError = LastIndexOf(lines, ErrorMarker);
+        var lines = (await ReadRecentLogLinesAsync(instance, StatusLogLines)).ToList();
+        var lastSuccess = lines.FindLastIndex(l => l.Contains(SuccessMarker, StringComparison.OrdinalIgnoreCase));
+        var lastError = lines.FindLastIndex(l => l.Contains(ErrorMarker, StringComparison.OrdinalIgnoreCase));
 
         return new GatewayStatusSnapshot(
             instance,
@@ -94,9 +90,12 @@ internal sealed class GatewayOperationsService
     public async Task<GatewayRunResult> RunManualStreamingAsync(string env, Func<string, Task>? onLine)
     {
         var (_, configPath, _) = Resolve(env);
+        if (!WindowsServiceRegistration.TryResolveGatewayExePath(out var gatewayExePath))
+            throw new FileNotFoundException($"Executável do gateway não encontrado: {gatewayExePath}", gatewayExePath);
+
         var psi = new ProcessStartInfo
         {
-            FileName = GatewayExePath,
+            FileName = gatewayExePath,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
             UseShellExecute = false,
@@ -139,17 +138,6 @@ internal sealed class GatewayOperationsService
 
     private static (string instance, string configPath, string label) Resolve(string env)
         => EnvMap.TryGetValue(env, out var info) ? info : throw new InvalidOperationException($"Ambiente desconhecido: {env}");
-
-    private static int LastIndexOf(IReadOnlyList<string> lines, string marker)
-    {
-        for (var i = lines.Count - 1; i >= 0; i--)
-        {
-            if (lines[i].Contains(marker, StringComparison.OrdinalIgnoreCase))
-                return i;
-        }
-
-        return -1;
-    }
 
     private static async Task ForwardLinesAsync(StreamReader reader, Func<string, Task>? onLine)
     {
