@@ -2,7 +2,6 @@
 // setup calls, served over HTTPS on loopback as https://<tenant>.localhost:<port>. Its self-signed
 // certificate names each <tenant>.localhost and sits in the current user's Root store while it runs,
 // so a plain HttpClient trusts it.
-using System.Net;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
