@@ -57,12 +57,12 @@ public sealed class DatabaseConfig
         return provider switch
         {
             "sqlserver" =>
-                $"Server={Host};" +
+                $"Server={Host}{(Port.HasValue ? $",{Port.Value}" : string.Empty)};" +
                 $"Database={Database};" +
                 $"User ID={Username};" +
                 $"Password={Password};" +
                 $"Connect Timeout={connectionTimeoutSeconds};" +
-                "Encrypt=False;TrustServerCertificate=True;Application Name=EvraVio",
+                "Encrypt=True;TrustServerCertificate=False;Application Name=EvraVio",
             "postgres" or "postgresql" =>
                 $"Host={Host};" +
                 $"Port={Port ?? 5432};" +

@@ -6,7 +6,7 @@ public class DatabaseConfigTests
 {
     [Theory]
     [InlineData("sqlserver", null, null,
-        "Server=db;Database=erp;User ID=gw;Password=pw;Connect Timeout=7;Encrypt=False;TrustServerCertificate=True;Application Name=EvraVio")]
+        "Server=db;Database=erp;User ID=gw;Password=pw;Connect Timeout=7;Encrypt=True;TrustServerCertificate=False;Application Name=EvraVio")]
     [InlineData(" PostgreSQL ", null, null,
         "Host=db;Port=5432;Database=erp;Username=gw;Password=pw;Timeout=7;Ssl Mode=Prefer")]
     [InlineData("postgres", 6543, null,
