@@ -40,7 +40,7 @@ public sealed class SecretRewriterTests : IDisposable
     }
 
     [Fact]
-    public void YamlRewrite_KeepsIndentAndSkipsEmptyAndReferencedValues()
+    public void YamlRewrite_KeepsIndentAndSkipsEmptyReferencedAndOtherSectionValues()
     {
         var path = Path.Combine(_dir, "config.yaml");
         File.WriteAllLines(path,
@@ -50,7 +50,10 @@ public sealed class SecretRewriterTests : IDisposable
             "    gateway_name :  gw 1",
             "  username:   ",
             "  password: secret:vault_password",
-            "base_url: example"
+            "base_url: example",
+            "database:",
+            "  username: sa",
+            "  password: dbpass"
         ]);
 
         YamlSecretRewriter.Rewrite(path);
@@ -61,7 +64,10 @@ public sealed class SecretRewriterTests : IDisposable
             "    gateway_name : \"secret:api_gateway_name\"",
             "  username:   ",
             "  password: secret:vault_password",
-            "base_url: example"
+            "base_url: example",
+            "database:",
+            "  username: sa",
+            "  password: dbpass"
         ];
         Assert.Equal(expected, File.ReadAllLines(path));
 

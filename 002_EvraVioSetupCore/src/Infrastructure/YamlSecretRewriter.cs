@@ -16,7 +16,7 @@ public static class YamlSecretRewriter
     };
 
     /// <summary>
-    /// Rewrites a YAML config file so that the secret fields contain a reference
+    /// Rewrites a YAML config file so that the secret fields under <c>api:</c> contain a reference
     /// (<c>secret:&lt;key&gt;</c>) instead of the user-entered values.
     /// Idempotent — safe to call repeatedly.
     /// </summary>
@@ -28,8 +28,20 @@ public static class YamlSecretRewriter
         }
         var lines = File.ReadAllLines(configFilePath).ToList();
         var rewritten = false;
+        var inApiSection = false;
         for (var i = 0; i < lines.Count; i++)
         {
+            // An unindented key opens a top-level section; only the fields under api: are the API
+            // credentials, so a username or password in another section is left alone.
+            if (Regex.IsMatch(lines[i], @"^[^\s#]"))
+            {
+                inApiSection = Regex.IsMatch(lines[i], @"^api\s*:\s*(#.*)?$");
+                continue;
+            }
+            if (!inApiSection)
+            {
+                continue;
+            }
             foreach (var (field, secretKey) in Fields)
             {
                 // The lookahead skips values already of the form secret: or "secret:, so a second
