@@ -100,8 +100,8 @@ public sealed class SetupOrchestrator
 
     /// <summary>
     /// Restores the secrets file from its snapshot, or deletes it if it did not exist before.
-    /// Config text is restored only when Rewrite reported a change and a previous file existed.
-    /// Rollback failures are added to errors.
+    /// Config text is restored when Rewrite reported a change and a previous file existed; a config
+    /// that Apply created is deleted. Rollback failures are added to errors.
     /// </summary>
     private static void RollbackApply(
         ISetupSession session,
@@ -138,8 +138,8 @@ public sealed class SetupOrchestrator
         }
 
         // configUpdated is false when Rewrite threw or found nothing to replace; in both cases
-        // Rewrite did not write the file.
-        if (!configUpdated)
+        // Rewrite did not write the file, so there is nothing to undo unless this Apply created it.
+        if (!configUpdated && (hadConfigFile || !File.Exists(session.ConfigFilePath)))
         {
             return;
         }
@@ -149,6 +149,11 @@ public sealed class SetupOrchestrator
             if (hadConfigFile && previousConfigText is not null)
             {
                 File.WriteAllText(session.ConfigFilePath, previousConfigText);
+            }
+            else if (!hadConfigFile)
+            {
+                // Created by this Apply, possibly still with the plain credentials.
+                File.Delete(session.ConfigFilePath);
             }
         }
         catch (Exception ex)
