@@ -58,10 +58,12 @@ public partial class App : Application
     protected override void OnStartup(StartupEventArgs e)
     {
         _current = this;
+        ParseArgs(e.Args);
 
-        // When the mutex is already held but no existing window can be found, startup continues
-        // and a second copy runs.
-        if (!TryAcquireSingleInstanceMutex())
+        // Headless registration opens no window, so it runs even while another copy holds the
+        // mutex. When the mutex is already held but no existing window can be found, startup
+        // continues and a second copy runs.
+        if (!StartupRegisterServiceMode && !TryAcquireSingleInstanceMutex())
         {
             if (TryBringExistingWindowToFront())
             {
@@ -72,9 +74,6 @@ public partial class App : Application
             }
         }
 
-        // Arguments are parsed only after the single-instance check, so a second copy started with
-        // --register-service still exits early whenever it finds a window.
-        ParseArgs(e.Args);
         base.OnStartup(e);
 
         if (StartupRegisterServiceMode)
