@@ -102,10 +102,11 @@ internal static class WindowsServiceRegistration
         if (process is null)
             return (false, "Falha ao iniciar PowerShell para registrar watchdog.");
 
-        // Both streams are read to the end before WaitForExit, so a child that fills one
-        // redirected pipe cannot block while this process waits on it.
+        // stderr is drained in the background while stdout is read, so a child that fills either
+        // redirected pipe cannot block while this process waits on the other.
+        var stderrTask = process.StandardError.ReadToEndAsync();
         var stdout = process.StandardOutput.ReadToEnd();
-        var stderr = process.StandardError.ReadToEnd();
+        var stderr = stderrTask.GetAwaiter().GetResult();
         process.WaitForExit();
 
         if (process.ExitCode != 0)
@@ -126,7 +127,7 @@ internal static class WindowsServiceRegistration
             // the service command line.
             var binPath = $"{Quote(gatewayExePath)} {Quote(configPath)}";
 
-            var existing = GetServiceOrNull(serviceName);
+            using var existing = GetServiceOrNull(serviceName);
             if (existing is null)
             {
                 try
@@ -159,7 +160,7 @@ internal static class WindowsServiceRegistration
             // after 5, 10 and then 30 seconds.
             RunScChecked("failure", serviceName, "reset=", "86400", "actions=", "restart/5000/restart/10000/restart/30000");
 
-            var service = GetServiceOrNull(serviceName);
+            using var service = GetServiceOrNull(serviceName);
             if (service is null)
                 return (false, $"Serviço {serviceName} não encontrado após registro/configuração.");
 
@@ -266,8 +267,12 @@ internal static class WindowsServiceRegistration
     {
         try
         {
-            return ServiceController.GetServices()
-                .FirstOrDefault(s => string.Equals(s.ServiceName, serviceName, StringComparison.OrdinalIgnoreCase));
+            var services = ServiceController.GetServices();
+            var match = services.FirstOrDefault(s => string.Equals(s.ServiceName, serviceName, StringComparison.OrdinalIgnoreCase));
+            // The other handles are closed here; the caller disposes the one it gets.
+            foreach (var other in services.Where(s => s != match))
+                other.Dispose();
+            return match;
         }
         catch
         {
