@@ -95,8 +95,8 @@ public partial class OperationsPage : Page
         {
             return;
         }
-        // Changing selection while busy updates _selectedEnv, but its refresh is skipped because
-        // of the busy guard.
+        // Changing selection while busy updates _selectedEnv; the busy guard drops this refresh, and
+        // the refresh or run going on refreshes again for the new selection when it ends.
         _selectedEnv = item.Tag?.ToString() ?? "prod";
         await RefreshAllAsync();
     }
@@ -173,10 +173,11 @@ public partial class OperationsPage : Page
             return;
         }
 
+        string env = _selectedEnv;
         SetBusy(true);
         try
         {
-            GatewayStatusSnapshot status = await _operations.GetStatusAsync(_selectedEnv);
+            GatewayStatusSnapshot status = await _operations.GetStatusAsync(env);
             ServiceStatusText.Text = status.ServiceStatusText;
             LastSuccessText.Text = status.LastSuccessText;
 
@@ -207,6 +208,12 @@ public partial class OperationsPage : Page
         finally
         {
             SetBusy(false);
+        }
+
+        // The selection changed while this refresh ran, so what it showed belongs to the old one.
+        if (env != _selectedEnv)
+        {
+            await RefreshAllAsync();
         }
     }
 
