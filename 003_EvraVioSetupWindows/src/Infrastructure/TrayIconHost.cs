@@ -100,10 +100,10 @@ internal sealed class TrayIconHost : IDisposable
                     ? TrayGatewayState.Error
                     : TrayGatewayState.Healthy;
 
-            // Stamped before BuildTooltip, so a refresh that succeeds always shows "upd 0m" and
-            // the "agora" branch is hit only if the stamp was never set.
-            _lastRefreshUtc = DateTime.UtcNow;
+            // Stamped after BuildTooltip, so the tooltip shows the time since the previous
+            // successful refresh, and "agora" on the first one.
             var tooltip = BuildTooltip(status.InstanceName, state, status.ServiceStatusText);
+            _lastRefreshUtc = DateTime.UtcNow;
             UpdateState(state, tooltip);
         }
         catch
