@@ -1,7 +1,5 @@
 using EvraVio.Setup.Core.Application;
-using EvraVio.Setup.Core.Contracts;
 using EvraVio.Setup.Windows.Infrastructure;
-using EvraVio.Setup.Windows.Pages;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel;
@@ -22,7 +20,6 @@ public partial class App : Application
     /// </summary>
     private static App? _current;
     private static Mutex? _instanceMutex;
-    private const int SW_SHOW = 5;
     private const int SW_RESTORE = 9;
     /// <summary>
     /// Fixed across builds so that every copy, in any session, computes the same Global mutex name.
@@ -143,29 +140,29 @@ public partial class App : Application
     {
         for (int i = 0; i < args.Count; i++)
         {
-            string a = args[i];
-            if (a.Equals("--env", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Count)
+            string arg = args[i];
+            if (arg.Equals("--env", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Count)
             {
                 // Environment names are lower-cased so they match later lookups.
                 StartupEnvironment = args[++i].Trim().ToLowerInvariant();
                 continue;
             }
-            if (a.Equals("--config", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Count)
+            if (arg.Equals("--config", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Count)
             {
                 StartupConfigPath = args[++i].Trim();
                 continue;
             }
-            if (a.Equals("--instance", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Count)
+            if (arg.Equals("--instance", StringComparison.OrdinalIgnoreCase) && i + 1 < args.Count)
             {
                 StartupInstance = args[++i].Trim();
                 continue;
             }
-            if (a.Equals("--register-service", StringComparison.OrdinalIgnoreCase))
+            if (arg.Equals("--register-service", StringComparison.OrdinalIgnoreCase))
             {
                 StartupRegisterServiceMode = true;
                 continue;
             }
-            if (a.Equals("--tray", StringComparison.OrdinalIgnoreCase))
+            if (arg.Equals("--tray", StringComparison.OrdinalIgnoreCase))
             {
                 StartupTrayMode = true;
                 continue;
@@ -231,7 +228,7 @@ public partial class App : Application
             }));
 
         // Not awaited; OnStartup returns while the tray host keeps starting.
-        _trayHost.StartAsync();
+        _ = _trayHost.StartAsync();
     }
 
     public static bool IsRunningAsAdministrator()
@@ -306,7 +303,7 @@ public partial class App : Application
                 return true;
             }
 
-            _instanceMutex?.Dispose();
+            _instanceMutex.Dispose();
             _instanceMutex = null;
             return false;
         }

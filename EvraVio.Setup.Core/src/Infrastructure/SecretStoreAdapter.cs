@@ -104,7 +104,7 @@ public sealed class SecretStoreAdapter
 
     private static string EncryptToBase64(string value)
     {
-        var data = System.Text.Encoding.UTF8.GetBytes(value);
+        var data = Encoding.UTF8.GetBytes(value);
         // With LocalMachine scope, any account on this machine can decrypt the value, not only the
         // one running setup.
         var encrypted = ProtectedData.Protect(data, null, DataProtectionScope.LocalMachine);

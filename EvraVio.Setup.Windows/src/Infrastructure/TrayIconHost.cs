@@ -170,8 +170,7 @@ internal sealed class TrayIconHost : IDisposable
         {
             // NotifyIcon.Text rejects strings longer than 63 characters, so longer tooltips are
             // cut here, for example a 70-character tooltip keeps its first 63.
-            var safe = tooltip.Length > 63 ? tooltip[..63] : tooltip;
-            _notifyIcon.Text = safe;
+            _notifyIcon.Text = tooltip.Length > 63 ? tooltip[..63] : tooltip;
         }
     }
 

@@ -59,8 +59,7 @@ internal static class WindowsServiceRegistration
 
         var trimmed = instanceName.Trim();
         var resolvedConfigPath = ResolveConfigPath(trimmed, configPath);
-        var ok = RegisterOrUpdateService(trimmed, resolvedConfigPath, gatewayExePath);
-        return ok.Success ? 0 : 1;
+        return RegisterOrUpdateService(trimmed, resolvedConfigPath, gatewayExePath).Success ? 0 : 1;
     }
 
     public static (bool Success, string Message) EnsureWatchdogInstalled(string instanceName)

@@ -18,8 +18,8 @@ internal static class WizardDefaultsStore
 
     public static (string Tenant, string Gateway) Load()
     {
-        var d = LoadDefaults();
-        return (d.TenantSubdomain, d.GatewayName);
+        var defaults = LoadDefaults();
+        return (defaults.TenantSubdomain, defaults.GatewayName);
     }
 
     public static IReadOnlyList<string> LoadInstalledEnvironments()

@@ -21,10 +21,10 @@ public partial class ApplyResultPage : Page
             TitleText.Text = "✔ Configuração aplicada com sucesso";
             TitleText.Foreground = new SolidColorBrush(Color.FromRgb(0, 128, 0));
             DetailText.Text =
-                $"Os segredos foram gravados no cofre local (DPAPI).\n" +
-                $"O arquivo config JSON do ambiente foi atualizado com referências secret:.\n\n" +
-                $"Instância: {EvraVio.Setup.Windows.App.Session.InstanceName}\n\n" +
-                $"O setup tentou registrar/atualizar e iniciar o serviço automaticamente para esta instância.";
+                "Os segredos foram gravados no cofre local (DPAPI).\n" +
+                "O arquivo config JSON do ambiente foi atualizado com referências secret:.\n\n" +
+                $"Instância: {App.Session.InstanceName}\n\n" +
+                "O setup tentou registrar/atualizar e iniciar o serviço automaticamente para esta instância.";
 
             if (result.Warnings.Count > 0)
             {
@@ -43,11 +43,11 @@ public partial class ApplyResultPage : Page
     {
         if (_success)
         {
-            EvraVio.Setup.Windows.App.MarkSetupSucceeded();
+            App.MarkSetupSucceeded();
         }
         else
         {
-            EvraVio.Setup.Windows.App.MarkSetupFailed();
+            App.MarkSetupFailed();
         }
         // Shutdown with no argument; OnExit still applies the recorded WizardExitCode.
         Application.Current.Shutdown();

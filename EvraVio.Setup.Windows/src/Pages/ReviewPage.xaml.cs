@@ -217,16 +217,16 @@ public partial class ReviewPage : System.Windows.Controls.Page
         return await Task.Run(step);
     }
 
-    private async Task<T> RunStepAsyncWithCancellation<T>(string message, Func<System.Threading.CancellationToken, Task<T>> step)
+    private async Task<T> RunStepAsyncWithCancellation<T>(string message, Func<CancellationToken, Task<T>> step)
     {
         BusyStatusText.Text = message;
         await Task.Yield();
         // The step always receives CancellationToken.None, so the login check cannot be cancelled
         // from here.
-        return await step(System.Threading.CancellationToken.None);
+        return await step(CancellationToken.None);
     }
 
-    private static string? BuildTenantHost(string tenantSubdomain, string baseUrl)
+    private static string? BuildTenantHost(string tenantSubdomain, string? baseUrl)
     {
         if (string.IsNullOrWhiteSpace(tenantSubdomain) || string.IsNullOrWhiteSpace(baseUrl))
         {

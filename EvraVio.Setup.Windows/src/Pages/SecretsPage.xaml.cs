@@ -10,7 +10,7 @@ public partial class SecretsPage : System.Windows.Controls.Page
     /// Accepts a single DNS label of 1 to 63 characters: letters, digits and inner hyphens only.
     /// Dots are rejected, so a full domain cannot be entered as the tenant.
     /// </summary>
-    private static readonly Regex SubdomainRegex = new("^[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?$", System.Text.RegularExpressions.RegexOptions.IgnoreCase | System.Text.RegularExpressions.RegexOptions.Compiled);
+    private static readonly Regex SubdomainRegex = new("^[a-z0-9](?:[a-z0-9-]{0,61}[a-z0-9])?$", RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
     public SecretsPage()
     {
