@@ -52,8 +52,8 @@ public static class YamlSecretRewriter
                 var match = Regex.Match(lines[i], pattern);
                 if (match.Success)
                 {
-                    // TrimEnd keeps the indent and colon, then exactly one space is put back. "
-                    // password :  x" becomes "  password : \"secret:api_password\"".
+                    // TrimEnd keeps the indent and colon, then exactly one space is put back:
+                    // "  password :  x" becomes "  password : \"secret:api_password\"".
                     var lead = match.Groups[1].Value.TrimEnd();
                     lines[i] = $"{lead} \"secret:{secretKey}\"";
                     rewritten = true;

@@ -264,7 +264,7 @@ internal sealed class TrayIconHost : IDisposable
             g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
             g.DrawImage(src, 0, 0, 16, 16);
 
-            // Indicador de execução: disco amarelo + seta circular preta no canto superior direito.
+            // Running badge: a yellow disc with a black circular arrow in the top-right corner.
             using var yellow = new SolidBrush(Color.FromArgb(245, 201, 53));
             using var ring = new Pen(Color.White, 1.1f);
             using var darkArrow = new Pen(Color.Black, 1.0f);

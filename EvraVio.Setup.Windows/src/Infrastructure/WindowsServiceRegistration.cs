@@ -38,7 +38,7 @@ internal static class WindowsServiceRegistration
         if (!TryResolveGatewayExePath(out var gatewayExePath))
             return (false, "Executável do gateway não encontrado em %ProgramFiles%\\GALVONIX\\EvraVio\\EvraVio.exe.");
 
-        // Verificar privilégio administrativo
+        // Check administrator rights
         if (!IsRunningAsAdministrator())
             return (false, "O Setup Wizard deve ser executado como Administrador. Clique com o botão direito e selecione 'Executar como administrador'.");
 
@@ -138,7 +138,7 @@ internal static class WindowsServiceRegistration
                 }
                 catch
                 {
-                    // Se `sc create` falhar, tenta `sc config` sobre um serviço possivelmente já existente.
+                    // If `sc create` fails, `sc config` is tried on a service that may already exist.
                     RunScChecked("config", serviceName, "binPath=", binPath, "start=", "auto", "DisplayName=", displayName);
                 }
             }
@@ -194,7 +194,7 @@ internal static class WindowsServiceRegistration
 
     internal static bool TryResolveGatewayExePath(out string gatewayExePath)
     {
-        // ProgramFiles é o caminho canônico do executável do gateway.
+        // Program Files is the canonical location of the gateway executable.
         var programFilesPath = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "GALVONIX", "EvraVio", "EvraVio.exe");
@@ -213,7 +213,7 @@ internal static class WindowsServiceRegistration
 
     private static string ResolveConfigPath(string instanceName, string configPath)
     {
-        // Prioridade 1: se houver caminho absoluto explícito e existir, respeitar.
+        // Priority 1: an explicit absolute path that exists is used as given.
         if (!string.IsNullOrWhiteSpace(configPath))
         {
             var trimmed = configPath.Trim();
@@ -221,7 +221,7 @@ internal static class WindowsServiceRegistration
                 return Path.GetFullPath(trimmed);
         }
 
-        // Prioridade 2: nomes canônicos por instância no ProgramData.
+        // Priority 2: the instance's canonical file name under ProgramData.
         var fileName = instanceName.Trim().ToLowerInvariant() switch
         {
             "gtiiot-dev" => "config.dev.json",
@@ -240,7 +240,7 @@ internal static class WindowsServiceRegistration
         if (File.Exists(programDataPath))
             return programDataPath;
 
-        // Prioridade 3: fallback legado em Program Files.
+        // Priority 3: the legacy fallback under Program Files.
         var programFilesPath = Path.GetFullPath(Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles),
             "GALVONIX", "EvraVio", "config", fileName));
@@ -248,12 +248,12 @@ internal static class WindowsServiceRegistration
         if (File.Exists(programFilesPath))
             return programFilesPath;
 
-        // Sem outros fallbacks: retorna o caminho canônico no ProgramData.
+        // No other fallback: the canonical path under ProgramData is returned.
         return programDataPath;
     }
 
     /// <summary>
-    /// Verifica se o processo atual está rodando com privilégio administrativo.
+    /// Checks whether the current process runs with administrator rights.
     /// </summary>
     private static bool IsRunningAsAdministrator()
     {
@@ -288,7 +288,7 @@ internal static class WindowsServiceRegistration
         }
         catch
         {
-            // Best effort; o serviço pode já estar parado.
+            // Best effort; the service may already be stopped.
         }
     }
 
