@@ -101,15 +101,9 @@ internal static class WindowsServiceRegistration
         if (process is null)
             return (false, "Falha ao iniciar PowerShell para registrar watchdog.");
 
-        // stderr is drained in the background while stdout is read, so a child that fills either
-        // redirected pipe cannot block while this process waits on the other.
-        var stderrTask = process.StandardError.ReadToEndAsync();
-        var stdout = process.StandardOutput.ReadToEnd();
-        var stderr = stderrTask.GetAwaiter().GetResult();
-        process.WaitForExit();
-
+        var output = ReadOutputAndWait(process);
         if (process.ExitCode != 0)
-            return (false, $"Falha ao registrar watchdog (exit={process.ExitCode}): {(stdout + "\n" + stderr).Trim()}");
+            return (false, $"Falha ao registrar watchdog (exit={process.ExitCode}): {output}");
 
         return (true, $"Watchdog da instância {instanceName} instalado/atualizado.");
     }
@@ -321,10 +315,22 @@ internal static class WindowsServiceRegistration
         if (process is null)
             return (-1, "Falha ao iniciar sc.exe");
 
+        var output = ReadOutputAndWait(process);
+        return (process.ExitCode, output);
+    }
+
+    /// <summary>
+    /// Returns standard output and error joined, once the process has exited. stderr is drained in
+    /// the background while stdout is read, so a child that fills either redirected pipe cannot
+    /// block while this process waits on the other.
+    /// </summary>
+    private static string ReadOutputAndWait(Process process)
+    {
+        var stderrTask = process.StandardError.ReadToEndAsync();
         var stdout = process.StandardOutput.ReadToEnd();
-        var stderr = process.StandardError.ReadToEnd();
+        var stderr = stderrTask.GetAwaiter().GetResult();
         process.WaitForExit();
-        return (process.ExitCode, (stdout + "\n" + stderr).Trim());
+        return (stdout + "\n" + stderr).Trim();
     }
 
     private static string Quote(string value) => $"\"{value}\"";
